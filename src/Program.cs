@@ -697,9 +697,8 @@ namespace OrthoViewSample
 
                     var res = ed.Drag(jig);
                     // The jig tracks the polyline's first vertex, the lower-left corner, so half
-                    // the size is added back to get the centre. This assumes no rotation; with a
-                    // rotation the first vertex is no longer the unrotated lower-left corner.
-                    center = new Point3d(jig.Position.X + width / 2, jig.Position.Y + height / 2, jig.Position.Z);
+                    // the size, turned with the outline, is added back to get the centre.
+                    center = jig.Position + new Vector3d(width / 2, height / 2, 0).TransformBy(rot);
 
                     if (res.Status == PromptStatus.OK)
                         return true;

@@ -99,5 +99,80 @@ namespace Tests
             var p = new Point3d(1000, 0, 0).TransformBy(query.ModelFiles[1].Xform);
             Assert.Equal("5000 1000 0", F(p.X, p.Y, p.Z));
         }
+
+        [Fact]
+        public void ViewNameInUseIsAskedAgainAndEmptyOrEscEndsCreateView()
+        {
+            var output = Run(CreateView(), "CreateView", Model("plant.dwg"), "V1", "", "CreateView", Model("plant.dwg"), "*Cancel*");
+
+            Assert.Equal(1, Count(output, "View already exists."));
+            Assert.Equal(4, Count(output, "Specify view name:"));
+            Assert.Single(SheetDef.DwgViewDefs);
+        }
+
+        [Fact]
+        public void ViewTypesStoreTheirNameAndSizeAlongTheirDirection()
+        {
+            Run(CreateView("V1", "back"), CreateView("V2", "SW"));
+
+            var back = SheetDef.DwgViewDefs[0];
+            Assert.Equal("Back 420 252", back.ViewType + " " + F(back.Params.m_width, back.Params.m_height));
+            // Seen from the south west the box spans (5000 + 1000) / √2 across and
+            // (5000 + 1000 + 2 * 3000) / √6 up, which fits the paper's height.
+            var sw = SheetDef.DwgViewDefs[1].Params;
+            Assert.Equal(F(297 * Math.Sqrt(3) / 2, 297), F(sw.m_width, sw.m_height));
+        }
+
+        [Fact]
+        public void ScaleOptionRescalesAndRotateOptionTurnsTheViewportAboutItsCorner()
+        {
+            var output = Run(CreateView("V1", "Top", "S", "0", "0.042", "10,10"), CreateView("V2", "Top", "R", "90", "10,10"));
+
+            Assert.Equal(2, Count(output, "Specify the scale:"));
+            var scaled = SheetDef.DwgViewDefs[0];
+            Assert.Equal("0.042 210 42", F(scaled.ViewScale, scaled.Params.m_width, scaled.Params.m_height));
+            var center = SheetDef.DwgViewDefs[1].Params.m_centerPoint;
+            Assert.Equal("-32 220", F(center.X, center.Y));
+        }
+
+        [Fact]
+        public void StyleRotationTurnsTheExtentsAndNoStyleLeavesNoOffset()
+        {
+            var style = Path.Combine(project, "Default.xml");
+            File.WriteAllText(style, File.ReadAllText(style).Replace("<Rotation>0<", "<Rotation>90<"));
+
+            Run(CreateView("V1"), (Action)(() => File.Delete(style)), CreateView("V2"));
+
+            var turned = SheetDef.DwgViewDefs[0];
+            var c = turned.OCCenterPoint;
+            Assert.Equal("-500 2500 1500 1000 5000 3000", F(c.X, c.Y, c.Z, turned.OCLength, turned.OCWidth, turned.OCHeight));
+            Assert.Equal(F(10, 20, Math.PI / 2), F(View().Offset.X, View().Offset.Y, View().Rotation));
+            Assert.Equal("0 0 0", F(View("V2").Offset.X, View("V2").Offset.Y, View("V2").Rotation));
+        }
+
+        [Fact]
+        public void CreateViewOnADrawingOutsideTheOrthoPartEnds()
+        {
+            var output = RunOn("models/plant.dwg", CreateView());
+
+            Assert.Contains("This is not an Ortho drawing.", output);
+            Assert.DoesNotContain("Select model drawings", output);
+        }
+
+        [Fact]
+        public void ReferencesAreFollowedTwoLevelsDownAndMissingPicksSkipped()
+        {
+            File.AppendAllText(Model("equipment.dwg"), "xref valves/valve.dwg 100,0,0\n");
+            Directory.CreateDirectory(Model("valves"));
+            File.WriteAllText(Model("valves/valve.dwg"), "box 3 0,0,0 10,10,10\n");
+
+            Run("CreateView", Model("plant.dwg") + ";" + Model("nowhere.dwg"), "V1", "Top", "10,10");
+
+            var files = SheetDef.DwgViewDefs[0].DwgQuery.ModelFiles;
+            Assert.Equal(new[] { "plant.dwg", "equipment.dwg", "valve.dwg" }, files.Select(x => Path.GetFileName(x.ModelFileName)));
+            // Inserted at 100,0,0 in the equipment drawing, which is turned a quarter and moved to 5000,0,0.
+            var p = Point3d.Origin.TransformBy(files[2].Xform);
+            Assert.Equal("5000 100 0", F(p.X, p.Y, p.Z));
+        }
     }
 }
