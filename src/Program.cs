@@ -307,6 +307,7 @@ namespace OrthoViewSample
                     ed.WriteMessage("\nCan't find any model drawings");
                     return;
                 }
+                viewDef.DwgQuery.ModelFiles = modelFilesNew;
                 
                 StringCollection frozenLayers = null;
                 StringCollection offLayers = null;

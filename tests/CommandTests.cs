@@ -174,5 +174,49 @@ namespace Tests
             var p = Point3d.Origin.TransformBy(files[2].Xform);
             Assert.Equal("5000 100 0", F(p.X, p.Y, p.Z));
         }
+
+        [Fact]
+        public void UpdateViewRegeneratesTheViewAsItsViewportIsNow()
+        {
+            var output = Run(CreateView(), (Action)(() =>
+            {
+                Viewport.Width = 300;
+                Viewport.CenterPoint = new Point3d(200, 100, 0);
+                Viewport.CustomScale = 0.06;
+                View().HiddenLineMode = 2;
+            }), "UpdateView", "4");
+
+            Assert.Contains("View V1 (Top) scale 0.06, 300 x 84 at 200,100: viewport 4, border 5, objects 9 A B", output);
+            Assert.Equal((short)2, app.GetSystemVariable("PLANTORTHOHIDDENLINEMODE"));
+            Assert.Equal(F(10, 20), F(View().Offset.X, View().Offset.Y));
+        }
+
+        [Fact]
+        public void UpdateViewTakesInAReferenceAddedSinceAndClipsToTheViewBox()
+        {
+            var output = Run(CreateView(), (Action)(() =>
+            {
+                File.AppendAllText(Model("plant.dwg"), "xref extra.dwg 0,0,0\n");
+                File.WriteAllText(Model("extra.dwg"), "box 1 100,100,100 200,200,200\nbox 2 9000,0,0 9100,100,100\n");
+            }), "UpdateView", "4");
+
+            Assert.Contains("objects 9 A B C\n", output);
+            Assert.Equal(3, SheetDef.DwgViewDefs[0].DwgQuery.ModelFiles.Length);
+        }
+
+        [Fact]
+        public void UpdateViewAsksAgainForAnEntityThatIsNoViewAndTakesTheBorder()
+        {
+            var output = Run(CreateView(), "UpdateView", "6", "*Cancel*", "UpdateView", "5");
+
+            Assert.Equal(1, Count(output, "Invalid selection"));
+            Assert.Contains("objects 9 A B", output);
+        }
+
+        [Fact]
+        public void UpdateViewAndShowPropertiesNeedAView()
+        {
+            Assert.Equal(2, Count(Run("UpdateView", "ShowProperties"), "Drawing has no views"));
+        }
     }
 }
