@@ -218,5 +218,24 @@ namespace Tests
         {
             Assert.Equal(2, Count(Run("UpdateView", "ShowProperties"), "Drawing has no views"));
         }
+
+        [Fact]
+        public void ShowPropertiesPrintsTheClassAndTheNonEmptyProperties()
+        {
+            var output = Run(CreateView(), "ShowProperties", "6", "8", "");
+
+            Assert.Contains("\nPump\nTag = P-101\nManufacturer = Acme\n", output);
+            Assert.Contains("\nVessel\nTag = V-301\nPressure = 10bar\n", output);
+            Assert.DoesNotContain("Description", output);
+        }
+
+        [Fact]
+        public void ShowPropertiesAsksAgainForAnEntityWithoutModelReference()
+        {
+            var output = Run(CreateView(), "ShowProperties", "4", "6", "");
+
+            Assert.Contains("Entity has no model reference", output);
+            Assert.Contains("Pump", output);
+        }
     }
 }
