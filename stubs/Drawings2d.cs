@@ -148,9 +148,12 @@ namespace Autodesk.ProcessPower.Drawings2d
 
         public ModelObjectId GetModelObjectId(ObjectId entityId)
         {
-            var row = 0;
-            views.Find(v => v.Objects.TryGetValue(entityId, out row));
-            return new ModelObjectId { PrjObjectId = row };
+            foreach (var view in views)
+            {
+                if (view.Objects.TryGetValue(entityId, out var row))
+                    return new ModelObjectId { PrjObjectId = row };
+            }
+            return default;
         }
     }
 
