@@ -248,13 +248,12 @@ namespace Autodesk.ProcessPower.Drawings2d
                 var doc = app.DocumentManager.MdiActiveDocument;
                 var view = Dwg2dDbx.GetSheet(doc.Database).GetView(viewName);
                 var viewDef = sheetDef.DwgViewDefs.First(d => d.ViewName == viewName);
-                Generate(doc.Database, view, viewDef, clipProject ? clipper : null);
+                var vp = Generate(doc.Database, view, viewDef, clipProject ? clipper : null);
                 view.Offset = offset;
                 view.Rotation = rotation;
                 view.FrozenLayers = frozenLayers;
                 view.OffLayers = offLayers;
                 view.HiddenLineMode = (short)app.GetSystemVariable("PLANTORTHOHIDDENLINEMODE");
-                var vp = (Viewport)doc.Database.GetObject(view.ViewportId);
                 string F(double d) => d.ToString("0.###", CultureInfo.InvariantCulture);
                 doc.Editor.WriteMessage($"\nView {viewName} ({viewDef.ViewType}) scale {F(vp.CustomScale)}, {F(vp.Width)} x {F(vp.Height)} " +
                     $"at {F(vp.CenterPoint.X)},{F(vp.CenterPoint.Y)}: viewport {view.ViewportId}, border {view.BorderId}, " +
@@ -263,7 +262,7 @@ namespace Autodesk.ProcessPower.Drawings2d
 
         // Creates or resizes the viewport and its border from the view definition, and replaces the
         // view's entities with one box per model object, or per object meeting the clipper's box.
-        private static void Generate(Database db, IDwgView view, IDwgViewDef viewDef, DwgSetClipper clipper)
+        private static Viewport Generate(Database db, IDwgView view, IDwgViewDef viewDef, DwgSetClipper clipper)
         {
             if (view.ViewportId.IsNull)
             {
@@ -300,6 +299,7 @@ namespace Autodesk.ProcessPower.Drawings2d
                         view.Objects[db.Append(db.ModelSpace, new Solid3d { GeometricExtents = ext })] = box.RowId;
                 }
             }
+            return vp;
         }
     }
 }
