@@ -142,11 +142,13 @@ namespace OrthoViewSample
                     return;
 
                 // The sheet and its definition are registered only once a viewport has been
-                // placed, so cancelling beforehand leaves the project unchanged.
+                // placed, so cancelling beforehand leaves the project unchanged; a definition
+                // the project already holds is not added again.
                 if (sheet is null)
                 {
                     sheet = Dwg2dDbx.NewSheet(doc.Database);
-                    sheetDefs.Add(sheetDef);
+                    if (!sheetDefs.Contains(sheetDef))
+                        sheetDefs.Add(sheetDef);
                 }
 
                 var view = sheet.NewView(viewName, ObjectId.Null);

@@ -88,14 +88,8 @@ namespace Autodesk.ProcessPower.Drawings2d
         public List<IDwgViewDef> DwgViewDefs = new List<IDwgViewDef>();
     }
 
-    // One sheet definition per drawing: adding one that is there already keeps one.
     public class DwgSheetDefCollection : List<IDwgSheetDef>
     {
-        public new void Add(IDwgSheetDef sheetDef)
-        {
-            if (!Contains(sheetDef))
-                base.Add(sheetDef);
-        }
     }
 
     public class IDwgView

@@ -86,6 +86,7 @@ namespace Tests
             var output = Run(CreateView());
 
             Assert.Contains("View V1 (Top) scale 0.084, 420 x 84 at 220,52: viewport 4, border 5, objects 6 7 8", output);
+            Assert.Single(((OrthoProject)PlantApplication.CurrentProject.ProjectParts["Ortho"]).DwgSheetDefinitions);
             var viewDef = Assert.Single(SheetDef.DwgViewDefs);
             var c = viewDef.OCCenterPoint;
             Assert.Equal("Top 0.084", viewDef.ViewType + " " + F(viewDef.ViewScale));
