@@ -49,9 +49,9 @@ namespace OrthoViewSample
                 if ((short)app.GetSystemVariable("tilemode") != 0)
                     app.SetSystemVariable("tilemode", 0);
 
-                OpenFileDialog.OpenFileDialogFlags fLags = OpenFileDialog.OpenFileDialogFlags.AllowMultiple | OpenFileDialog.OpenFileDialogFlags.NoFtpSites |
+                OpenFileDialog.OpenFileDialogFlags flags = OpenFileDialog.OpenFileDialogFlags.AllowMultiple | OpenFileDialog.OpenFileDialogFlags.NoFtpSites |
                     OpenFileDialog.OpenFileDialogFlags.DoNotTransferRemoteFiles;
-                OpenFileDialog dialog = new OpenFileDialog("Select model drawings", string.Empty, "dwg", "SelectModels", fLags);
+                OpenFileDialog dialog = new OpenFileDialog("Select model drawings", string.Empty, "dwg", "SelectModels", flags);
 
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                     return;
