@@ -581,13 +581,13 @@ namespace OrthoViewSample
 
                                 if (File.Exists(fileName))
                                 {
-                                    var filename = pipingProject.GetDwgByLocalResolvedPath(fileName);
+                                    var pFile = pipingProject.GetDwgByLocalResolvedPath(fileName);
                                     // The block transform is chained with the parent's transform,
                                     // so a reference nested two levels deep is placed in the top
                                     // model's coordinates.
                                     var xform = blockReference.BlockTransform.PreMultiplyBy(file.Xform);
                                     var tmpDwg = new ModelFile(fileName, xform, true, 
-                                        filename == null ? string.Empty : filename.Guid);
+                                        pFile == null ? string.Empty : pFile.Guid);
                                     // Containment check stops a drawing that references itself,
                                     // directly or in a cycle, from recursing forever. It depends
                                     // on ModelFile equality, so the same file under a different
