@@ -685,13 +685,13 @@ namespace OrthoViewSample
                 using (var pline = new Polyline())
                 {
                     pline.Elevation = 0;
-                    pline.Normal = new Vector3d(0, 0, 1);
+                    pline.Normal = Vector3d.ZAxis;
                     pline.AddVertexAt(0, new Point2d(center.X - width / 2, center.Y - height / 2), 0, 0, 0);
                     pline.AddVertexAt(1, new Point2d(center.X + width / 2, center.Y - height / 2), 0, 0, 0);
                     pline.AddVertexAt(2, new Point2d(center.X + width / 2, center.Y + height / 2), 0, 0, 0);
                     pline.AddVertexAt(3, new Point2d(center.X - width / 2, center.Y + height / 2), 0, 0, 0);
                     pline.Closed = true;
-                    var rot = Matrix3d.Rotation(rotation, new Vector3d(0, 0, 1), Point3d.Origin);
+                    var rot = Matrix3d.Rotation(rotation, Vector3d.ZAxis, Point3d.Origin);
                     pline.TransformBy(rot);
 
                     var jig = new ViewportJig(pline);
