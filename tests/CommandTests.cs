@@ -34,7 +34,8 @@ namespace Tests
         public void Dispose() => Directory.Delete(project, true);
 
         private static Database Database => app.DocumentManager.MdiActiveDocument.Database;
-        private static IDwgSheetDef SheetDef => ((OrthoProject)PlantApplication.CurrentProject.ProjectParts["Ortho"]).DwgSheetDefinitions[0];
+        private static DwgSheetDefCollection SheetDefs => ((OrthoProject)PlantApplication.CurrentProject.ProjectParts["Ortho"]).DwgSheetDefinitions;
+        private static IDwgSheetDef SheetDef => SheetDefs[0];
         private static IDwgView View(string name = "V1") => Dwg2dDbx.GetSheet(Database).GetView(name);
         private static Viewport Viewport =>
             (Viewport)Database.TransactionManager.StartOpenCloseTransaction().GetObject(View().ViewportId, OpenMode.ForRead);
@@ -86,7 +87,7 @@ namespace Tests
             var output = Run(CreateView());
 
             Assert.Contains("View V1 (Top) scale 0.084, 420 x 84 at 220,52: viewport 4, border 5, objects 6 7 8", output);
-            Assert.Single(((OrthoProject)PlantApplication.CurrentProject.ProjectParts["Ortho"]).DwgSheetDefinitions);
+            Assert.Single(SheetDefs);
             var viewDef = Assert.Single(SheetDef.DwgViewDefs);
             var c = viewDef.OCCenterPoint;
             Assert.Equal("Top 0.084", viewDef.ViewType + " " + F(viewDef.ViewScale));
